@@ -1,0 +1,90 @@
+using System;
+using System.Linq;
+using Oblatix.ManicTime.Common;
+using Oblatix.ManicTime.Plugins;
+using Oblatix.ManicTime.Plugins.Activities;
+using Oblatix.ManicTime.Plugins.Groups;
+using Oblatix.ManicTime.Plugins.Timelines;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.DayStartShifting;
+using Oblatix.ManicTime.Shared.Paths;
+using Oblatix.ManicTime.Shared.Plugins;
+using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+using ManicTime;
+using ManicTime.GoogleCalendar;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ClientPlugins.Timelines.GoogleCalendar;
+
+public class GoogleCalendarImporter(GoogleCalendarService googleCalendarService, GlobalAppSettings globalAppSettings)
+{
+    private readonly GoogleCalendarService _googleCalendarService = googleCalendarService;
+    private readonly GlobalAppSettings _globalAppSettings = globalAppSettings;
+
+    public Activity[] GetEvents(string timelineKey, Func<Group> createGroup, Func<Activity> createActivity, string[] calendarIds, DateTime from, DateTime to)
+    {
+        return _googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds)
+                                     .Result
+                                     .SelectMany(g => {
+                                                     var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
+                                                     var group = createGroup();
+                                                     group.DisplayKey = group.DisplayName;
+                                                     group.DisplayName = g.Title;
+                                                     group.SourceId = g.Id;
+                                                     group.Color = g.Color;
+
+                                                     return g.CalendarEvents
+                                                             .Where(e => !e.IsAllDay || (e.StartTime.DateTime.FromUnshiftedDateTime() <= from.AsStartDate(dayStartShift) && to.AsStartDate(dayStartShift) <= e.EndTime.DateTime.FromUnshiftedDateTime()))
+                                                             .Select(e =>
+                                                                     {
+                                                                         var activity = createActivity();
+                                                                         activity.SourceId = $"{group.GroupId}-{e.Id}";
+
+                                                                         activity.DisplayName = e.Summary + (string.IsNullOrEmpty(e.Location) ? "" : $" [{e.Location}]");
+                                                                         {
+                                                                             var description = e.Description;
+                                                                             activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(description);
+                                                                             activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(description);
+                                                                         }
+                                                                         activity.Group = group;
+
+                                                                         if (e.IsAllDay)
+                                                                         {
+                                                                             activity.StartTime = (DateTimeOffset)from;
+                                                                             activity.EndTime = (DateTimeOffset)to;
+                                                                             activity.IsActive = true;
+                                                                         }
+                                                                         else
+                                                                         {
+                                                                             activity.StartTime = (DateTimeOffset)(from > e.StartTime.DateTime ? from : e.StartTime.DateTime);
+                                                                             activity.EndTime = (DateTimeOffset)(to < e.EndTime.DateTime ? to : e.EndTime.DateTime);
+                                                                         }
+
+                                                                         return activity;
+                                                                     });
+                                                 })
+                                     .ToArray();
+    }
+}
+
+[Plugin]
+public class GoogleCalendarPlugin
+{
+    public const string SourceTypeName = "ManicTime/GoogleCalendar";
+    public const string TimelineTypeName = "ManicTime/GoogleCalendar";
+    private const string NameResourceKey = "ManicTime.Plugin.GoogleCalendar.Name";
+}
+
+public class GoogleCalendarPluginServiceConfigurator(PluginContext pluginContext) : IServiceConfigurator
+{
+    private readonly PluginContext _pluginContext = pluginContext;
+
+    public void ConfigureServices(IServiceCollection services)
+    {
+        services.AddSingleton(new GoogleCalendarService(_pluginContext.ContentDir));
+        services.AddSingleton<GoogleCalendarDayViewLoader>();
+        services.AddSingleton<GoogleCalendarActivityFetcher>();
+        services.AddSingleton<GoogleCalendarImporter>();
+    }
+}

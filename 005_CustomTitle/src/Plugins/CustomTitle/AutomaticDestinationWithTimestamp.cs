@@ -1,0 +1,27 @@
+using JumpList.Automatic;
+
+using System;
+
+namespace Plugins.CustomTitle
+{
+	public class AutomaticDestinationWithTimestamp
+	{
+		private readonly AutomaticDestination automaticDestination;
+		private readonly DateTime timestamp;
+
+		public AutomaticDestination AutomaticDestination
+		{
+			get { return automaticDestination; }
+		}
+
+		public DateTime Timestamp
+		{
+			get { return timestamp; }
+		}
+		public AutomaticDestinationWithTimestamp(AutomaticDestination automaticDestination, DateTime timestamp)
+		{
+			this.automaticDestination = automaticDestination;
+			this.timestamp = timestamp;
+		}
+	}
+}

@@ -1,0 +1,30 @@
+using Microsoft.Extensions.DependencyInjection;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using ManicTime;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+
+namespace Plugins.CustomTitle;
+
+public class CustomTitlePluginServiceConfigurator : IServiceConfigurator
+{
+    private readonly PluginContext _pluginContext;
+
+    public CustomTitlePluginServiceConfigurator(PluginContext pluginContext)
+    {
+        _pluginContext = pluginContext;
+    }
+
+    public void ConfigureServices(IServiceCollection services)
+    {
+        JumpListRecentFileRetriever jumpListRecentFileRetriever = new JumpListRecentFileRetriever();
+        CustomTitleRetreiver customTitleRetreiver = new CustomTitleRetreiver(
+            _pluginContext.AssemblyDir,
+            _pluginContext.ContentDir,
+            jumpListRecentFileRetriever
+        );
+
+        services.AddSingleton<IDocumentRetreiver>(customTitleRetreiver);
+        services.AddSingleton(customTitleRetreiver);
+        services.AddSingleton(jumpListRecentFileRetriever);
+    }
+}

@@ -1,0 +1,13 @@
+using ManicTime;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using Microsoft.Extensions.DependencyInjection;
+namespace Plugins.FileExplorer
+{
+	public class FileExplorerPluginServiceConfigurator : IServiceConfigurator
+	{
+		public void ConfigureServices(IServiceCollection services)
+		{
+			ServiceCollectionServiceExtensions.AddSingleton<IDocumentRetreiver, FileExplorerRetriever>(services);
+		}
+	}
+}
