@@ -1,6 +1,4 @@
 using ManicTime.Office365Calendar;
-using ClientPlugins.Timelines.ExchangeCalendar.Helpers;
-using ClientPlugins.Timelines.ExchangeCalendar.Helpers.Repository;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
@@ -10,7 +8,6 @@ using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
-using Finkit.ManicTime.Shared.Time;
 using System.Linq;
 using System.Collections.Generic;
 

@@ -1,15 +1,12 @@
-using ClientPlugins.Timelines.ExchangeCalendar.Helpers.Repository;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Folders;
 using Finkit.ManicTime.Plugins.Groups;
-using Finkit.ManicTime.Timelines.MarkupLanguage;
 using System;
 using System.Linq;
 using System.Collections.Generic;
 using Finkit.ManicTime.Plugins.Timelines;
-using ClientPlugins.Timelines.ExchangeCalendar.Helpers;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Shared.AppSettings;
 using System.Diagnostics;

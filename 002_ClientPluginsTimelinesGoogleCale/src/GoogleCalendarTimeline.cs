@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Finkit.ManicTime.Common.Logging;
 using Finkit.ManicTime.Plugins.Timelines;
 using Google.Apis.Calendar.v3;
 using Google.Apis.Calendar.v3.Data;

@@ -11,7 +11,6 @@ using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
-using Finkit.ManicTime.Shared.Extensions;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
 using ManicTime.Office365Calendar.Models;

@@ -1,4 +1,3 @@
-using Finkit.ManicTime.Client.Main.Interactions;
 using Finkit.ManicTime.Client.Main.Views;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Calendar.v3;
