@@ -209,8 +209,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                 OutlookCalendarTimeline timeline;
                 if (State.EditedTimeline == null)
                 {
-                    timeline = (OutlookCalendarTimeline)_timelineFactory.Create(OutlookCalendarPluginInitializer.ViewId, OutlookCalendarTimeline.TypeId);
-                    timeline.SourceTypeName = OutlookCalendarPluginInitializer.ViewId;
+                    timeline = (OutlookCalendarTimeline)_timelineFactory.Create(OutlookCalendarPlugin.SourceTypeName, OutlookCalendarPlugin.TimelineTypeName);
+                    timeline.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
                 }
                 else
                 {
