@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
@@ -73,6 +75,35 @@ public class GoogleCalendarPlugin
     public const string SourceTypeName = "ManicTime/GoogleCalendar";
     public const string TimelineTypeName = "ManicTime/GoogleCalendar";
     private const string NameResourceKey = "ManicTime.Plugin.GoogleCalendar.Name";
+
+    public GoogleCalendarPlugin(ITranslator translator,
+                                ITimelineTypeRegistry timelineTypeRegistry,
+                                ISourceTypeRegistry sourceTypeRegistry,
+                                PluginContext pluginContext,
+                                GoogleCalendarDayViewLoader loader,
+                                Func<AddGoogleCalendarTimelineViewModel> createAddGoogleCalendarTimelineViewModel,
+                                GoogleCalendarActivityFetcher googleCalendarActivityFetcher)
+    {
+        var timelineType = new TimelineType(
+            pluginContext.Spec,
+            TimelineTypeName,
+            () => translator.GetTranslation(NameResourceKey))
+            .WithAllowMultipleInstances();
+
+        timelineTypeRegistry.RegisterTimelineFactory<GoogleCalendarTimeline>(SourceTypeName, () => new GoogleCalendarTimeline(timelineType, TimelineTypeName, "(Specific Google Calendar Timeline)", timeline => timeline.TimelineType.GetDefaultDisplayName()));
+
+        timelineTypeRegistry.RegisterTimeline(timelineType);
+
+        timelineTypeRegistry.RegisterTimelineEntityFactory<Group>(SourceTypeName, () => new Group());
+        timelineTypeRegistry.RegisterTimelineEntityFactory<Activity>(SourceTypeName, () => new Activity());
+
+        sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, googleCalendarActivityFetcher);
+        sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);
+
+        sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(NameResourceKey), 6).WithHelpTopic(WebTopics.HelpAddGoogleTimeline));
+
+        sourceTypeRegistry.RegisterAddTimelineViewModelFactory(TimelineTypeName, createAddGoogleCalendarTimelineViewModel);
+    }
 }
 
 public class GoogleCalendarPluginServiceConfigurator(PluginContext pluginContext) : IServiceConfigurator
@@ -85,5 +116,6 @@ public class GoogleCalendarPluginServiceConfigurator(PluginContext pluginContext
         services.AddSingleton<GoogleCalendarDayViewLoader>();
         services.AddSingleton<GoogleCalendarActivityFetcher>();
         services.AddSingleton<GoogleCalendarImporter>();
+        services.AddTransient<AddGoogleCalendarTimelineViewModel>();
     }
 }

@@ -12,7 +12,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 value = string.Empty;
             if (value.ToString().Length <= 0)
             {
-                returnValue = new ValidationResult(false, Wizard.AddGoogleCalendarTimelinePage.EmptyFields);
+                returnValue = new ValidationResult(false, Wizard.AddGoogleCalendarTimelineView.EmptyFields);
             }
             return returnValue;
         }

@@ -11,6 +11,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
     /// </summary>
     public partial class AddGoogleCalendarTimelineView : ViewControl
     {
+        public const string EmptyFields = "This field is required.";
+
         public AddGoogleCalendarTimelineView()
         {
             InitializeComponent();

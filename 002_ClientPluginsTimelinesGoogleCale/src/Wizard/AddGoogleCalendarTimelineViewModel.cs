@@ -11,6 +11,7 @@ using Finkit.ManicTime.Common.Localization;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
+using ManicTime.GoogleCalendar;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard;
 
