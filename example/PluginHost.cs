@@ -131,7 +131,7 @@ public sealed class PluginHost : IDisposable
         if (json.RootElement.TryGetProperty("Properties", out var properties))
         {
             foreach (var property in properties.EnumerateObject())
-                timeline.Properties[property.Name] = property.Value.Clone();
+                timeline.Properties[property.Name] = property.Value.ValueKind == JsonValueKind.String ? property.Value.GetString() : property.Value.Clone();
         }
         return timeline;
     }

@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Shared.AppSettings;
-using System.Diagnostics;
 using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.Office365Calendar;
 
@@ -54,7 +53,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     var result = new Dictionary<Timeline, DayViewLoadResult>(exchangeCalendarTimelines.Count);
                     foreach (var timeline in exchangeCalendarTimelines)
                     {
-                        var activities = _office365CalenderService.Enumerate(timeline, fromLocalTime.Date.YmdDate(), toLocalTime.Date.AddDays(1).YmdDate(), "all()", () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline));
+                        var activities = _office365CalenderService.Enumerate(timeline, fromLocalTime.Date.YmdDate(), toLocalTime.Date.AddDays(-1).YmdDate(), "all()", () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline));
                         result[timeline] = new DayViewLoadResult(activities.ToArray(), new Folder[0], null);
                     }
                     onLoadComplete(result, null);

@@ -9,7 +9,6 @@ using ManicTime.Office365Calendar.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.ServiceModel;
 
 using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
 

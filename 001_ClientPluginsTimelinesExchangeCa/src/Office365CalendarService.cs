@@ -3,7 +3,12 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
@@ -16,17 +21,36 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private readonly Office365Credentials m_credentials;
         private readonly TimelinesMessageClient m_TimelinesMessageClient;
         private readonly DataAccessApi m_dataAccessApi;
+        private readonly IPE m_iIpe;
+        private readonly GlobalAppSettings m_globalAppSettings;
 
         public Office365CalendarService(
             Office365Credentials globCredentials, 
             Office365Authentication authentication, 
             TimelinesMessageClient timelinesMessageClient,
-            DataAccessApi dataAccessApi)
+            DataAccessApi dataAccessApi,
+            IPE iIpe,
+            GlobalAppSettings globalAppSettings)
         {
             m_credentials = globCredentials;
             m_authentication = authentication;
             m_TimelinesMessageClient = timelinesMessageClient;
             m_dataAccessApi = dataAccessApi;
+            m_iIpe = iIpe;
+            m_globalAppSettings = globalAppSettings;
+        }
+
+        /// <param name="startDate">First day, as yyyymmdd.</param>
+        /// <param name="endDate">Last day, as yyyymmdd.</param>
+        public Activity[] Enumerate(Timeline timeline, int startDate, int endDate, string query, Func<Group> getNewGroup, Func<Activity> getNewActivity)
+        {
+            var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
+            if (exchangeCalendarTimeline.AccessToken is not null)
+                m_credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
+            var dayStartShift = m_globalAppSettings.GetSnapshot().GetDayStartShift();
+
+            return ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline, getNewGroup, getNewActivity,
+                startDate.AsStartDateTime(dayStartShift), endDate.AsEndDateTime(dayStartShift), this, m_iIpe.Decrypt, dayStartShift);
         }
 
         public async Task<CalendarItem[]> GetCalendarItems(

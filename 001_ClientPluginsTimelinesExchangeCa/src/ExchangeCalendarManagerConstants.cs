@@ -1,0 +1,6 @@
+namespace ClientPlugins.Timelines.ExchangeCalendar;
+
+public static class ExchangeCalendarManagerConstants
+{
+  public const int DefaultUpdateIntervalInSeconds = 600;
+}

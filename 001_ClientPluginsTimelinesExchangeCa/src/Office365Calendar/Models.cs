@@ -1,0 +1,41 @@
+using System;
+using System.Collections.Generic;
+
+namespace ManicTime.Office365Calendar.Models
+{
+    /// <summary>An event of Microsoft Graph's calendar view.</summary>
+    public class CalendarItem
+    {
+        public string Id { get; set; }
+
+        public string Subject { get; set; }
+
+        public Location Location { get; set; }
+
+        public List<string> Categories { get; set; }
+
+        public bool IsAllDay { get; set; }
+
+        public DateTimeTimeZone Start { get; set; }
+
+        public DateTimeTimeZone End { get; set; }
+    }
+
+    public class Location
+    {
+        public string DisplayName { get; set; }
+    }
+
+    public class DateTimeTimeZone
+    {
+        public DateTime DateTime { get; set; }
+
+        public string TimeZone { get; set; }
+    }
+
+    /// <summary>The mailbox settings' time zone.</summary>
+    public class Office365TimeZone
+    {
+        public string TimeZone { get; set; }
+    }
+}
