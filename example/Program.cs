@@ -52,8 +52,16 @@ public static class Program
                 var to = rest.Count > 4 ? DateTime.ParseExact(rest[4], "yyyy-MM-dd", CultureInfo.InvariantCulture) : from;
                 if (rest[0] == "activities")
                 {
-                    Print(host.GetActivities(timeline, from, to));
-                    return 0;
+                    try
+                    {
+                        Print(host.GetActivities(timeline, from, to).ToArray());
+                        return 0;
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine($"failed: {e.GetBaseException().Message}");
+                        return 1;
+                    }
                 }
                 var (result, error) = host.LoadDayView([timeline], from, to.AddDays(1))[timeline];
                 if (error != null)
