@@ -124,8 +124,7 @@ namespace Finkit.ManicTime.Shared.ManicTimeGrammar
 {
     public enum DefaultNodeBehavior
     {
-        Include,
-        Exclude
+        Include
     }
 }
 

@@ -15,7 +15,6 @@ namespace Finkit.ManicTime.Client.Main.Views
 
     public enum MessageButtons
     {
-        Ok,
         Cancel
     }
 
