@@ -129,6 +129,8 @@ public static class ExchangeCalendarImporter
       if (calendarItem.IsAllDayEvent)
         if (from.GetShiftedTime(dayStartShift) != calendarItem.Start.ToLocalTime())
           continue;
+      if (!calendarItem.IsAllDayEvent && (calendarItem.End.ToLocalTime() <= from || calendarItem.Start.ToLocalTime() >= to))
+        continue;
       var activity = getNewActivity();
 
       activity.SourceId = calendarItem.ItemId.Id;

@@ -43,7 +43,7 @@ public class OutlookCalendarPlugin
         sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, outlookCalendarActivityFetcher);
         sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);
 
-        sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation("SourceTypeName"), 5).WithHelpTopic(WebTopics.HelpAddOutlookTimeline).WithIcon32Path("Icons/outlook32.png").WithGetDescription(() => translator.GetTranslation("SourceTypeDescription")));
+        sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation("SourceTypeName"), 5).WithHelpTopic(WebTopics.HelpAddOutlookTimeline).WithGetDescription(() => translator.GetTranslation("SourceTypeDescription")));
 
         sourceTypeRegistry.RegisterAddTimelineViewModelFactory(TimelineTypeName, createAddOutlookCalendarSourceTimelineViewModel);
     }
