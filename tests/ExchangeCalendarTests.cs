@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text;
 using ClientPlugins.Timelines.ExchangeCalendar;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 using Finkit.ManicTime.Plugins.Activities;
@@ -73,6 +74,24 @@ public class ExchangeCalendarTests
             var loaded = host.Host.LoadDayView(timelines, Day, Day.AddDays(1));
             foreach (var t in timelines)
                 Assert.Equal(Lines(host.Host.GetActivities(t, Day, Day)), Lines(loaded[t].Result.Activities));
+
+            var wrongPassword = timeline(LegacyTimeline.Replace("c2VjcmV0", "d3Jvbmc="));
+            var refused = host.Host.LoadDayView([wrongPassword], Day, Day.AddDays(1))[wrongPassword];
+            Assert.Null(refused.Result);
+            Assert.Equal(HttpStatusCode.Unauthorized, Assert.IsType<HttpRequestException>(refused.Error).StatusCode);
+        });
+    }
+
+    [Fact]
+    public void An_expiring_Office365_token_is_renewed_silently_from_the_stored_token_cache_and_saved()
+    {
+        WithServer((host, timeline) =>
+        {
+            var expiring = (ExchangeCalendarTimeline)timeline(Office365Timeline.Replace("graph-token", "expired-token")
+                .Replace("VALID", "2020-01-01T00:00:00Z").Replace("1, 2, 3", TokenCache("graph-token")));
+            Assert.Equal(Lines(host.Host.GetActivities(timeline(Office365Timeline), Day, Day)), Lines(host.Host.GetActivities(expiring, Day, Day)));
+            Assert.Equal("graph-token", expiring.AccessToken);
+            Assert.True(DateTimeOffset.Parse(expiring.ValidUntilUtc) > DateTimeOffset.UtcNow);
         });
     }
 
@@ -92,6 +111,23 @@ public class ExchangeCalendarTests
         var times = CalendarItemService.GetTimes(item, TimeZoneInfo.Local, Day, Day.AddDays(1));
         Assert.Equal(expectedStart, times?.StartTime.ToString("yyyy-MM-dd HH:mm"));
         Assert.Equal(expectedEnd, times?.EndTime.ToString("yyyy-MM-dd HH:mm"));
+    }
+
+    /// <summary>
+    /// The bytes, as a JSON list, of an MSAL token cache whose one account holds a refresh token and an access
+    /// token for the Graph scopes, valid for another hour.
+    /// </summary>
+    private static string TokenCache(string accessToken)
+    {
+        var expires = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds();
+        var user = $"\"home_account_id\": \"uid.tid\", \"environment\": \"login.microsoftonline.com\", \"client_id\": \"{AuthenticationConstants.ClientId}\"";
+        var json = $$"""
+            { "Account": { "a": { {{user}}, "realm": "tid", "local_account_id": "uid", "username": "ann@example.com", "authority_type": "MSSTS" } },
+              "RefreshToken": { "r": { {{user}}, "credential_type": "RefreshToken", "secret": "refresh-token" } },
+              "AccessToken": { "t": { {{user}}, "credential_type": "AccessToken", "secret": "{{accessToken}}", "realm": "tid",
+                "target": "{{string.Join(" ", AuthenticationConstants.GraphScopes)}}", "cached_at": "{{expires - 3600}}", "expires_on": "{{expires}}", "extended_expires_on": "{{expires}}" } } }
+            """;
+        return string.Join(", ", Encoding.UTF8.GetBytes(json));
     }
 
     /// <summary>A time of the test day given in UTC, as local time.</summary>

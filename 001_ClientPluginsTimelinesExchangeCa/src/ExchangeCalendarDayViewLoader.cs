@@ -44,19 +44,26 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             ThreadHelper.QueueUserWorkItem(
                 delegate
                 {
-                    if (!timelinesWithTimestamps.Any()) return;
-                    var exchangeCalendarTimelines = timelinesWithTimestamps.Select(a => a.Key).Where(a => a.ActivityFetcher is ExchangeCalendarActivityFetcher)?.ToList();
-                    if (exchangeCalendarTimelines == null || !exchangeCalendarTimelines.Any())
+                    try
                     {
-                        return;
+                        if (!timelinesWithTimestamps.Any()) return;
+                        var exchangeCalendarTimelines = timelinesWithTimestamps.Select(a => a.Key).Where(a => a.ActivityFetcher is ExchangeCalendarActivityFetcher)?.ToList();
+                        if (exchangeCalendarTimelines == null || !exchangeCalendarTimelines.Any())
+                        {
+                            return;
+                        }
+                        var result = new Dictionary<Timeline, DayViewLoadResult>(exchangeCalendarTimelines.Count);
+                        foreach (var timeline in exchangeCalendarTimelines)
+                        {
+                            var activities = _office365CalenderService.Enumerate(timeline, fromLocalTime.Date.YmdDate(), toLocalTime.Date.AddDays(-1).YmdDate(), "all()", () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline));
+                            result[timeline] = new DayViewLoadResult(activities.ToArray(), new Folder[0], null);
+                        }
+                        onLoadComplete(result, null);
                     }
-                    var result = new Dictionary<Timeline, DayViewLoadResult>(exchangeCalendarTimelines.Count);
-                    foreach (var timeline in exchangeCalendarTimelines)
+                    catch (Exception e)
                     {
-                        var activities = _office365CalenderService.Enumerate(timeline, fromLocalTime.Date.YmdDate(), toLocalTime.Date.AddDays(-1).YmdDate(), "all()", () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline));
-                        result[timeline] = new DayViewLoadResult(activities.ToArray(), new Folder[0], null);
+                        onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), e);
                     }
-                    onLoadComplete(result, null);
                 });
         }
     }

@@ -70,6 +70,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 else
                 {
                     ApplicationLog.WriteError(exception);
+                    throw;
                 }
             }
         }

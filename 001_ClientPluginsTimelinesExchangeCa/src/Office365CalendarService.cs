@@ -77,7 +77,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 if (m_credentials.SerializedTokenCache?.Any() != true)
                     await m_authentication.AuthenticateAsync(cancellationToken).ConfigureAwait(false);
                 else
-                    await m_authentication.RefreshTokenSilentlyAsync(true, cancellationToken).ConfigureAwait(false);
+                    await m_authentication.RefreshTokenSilentlyAsync(false, cancellationToken).ConfigureAwait(false);
 
                 if (timeline != null)
                 {
