@@ -150,7 +150,14 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
             Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName)
                 ? Translation.Current[StringTable.GetString(8169)]
                 : State.EditedTimeline.DisplayName;
-            await LoadCalendarList();
+            try
+            {
+                await LoadCalendarList();
+            }
+            catch (Exception exception)
+            {
+                Error = exception;
+            }
         }
 
         AuthorizeCommand.CanExecute = isNewTimeline;
@@ -158,6 +165,7 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
 
     private async void StartAuthorization()
     {
+        Error = null;
         try
         {
             IsRefreshing = true;
@@ -256,7 +264,7 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
 
         timeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current[StringTable.GetString(6875)] : Title;
         timeline.UpdateInterval = TimeSpan.FromMinutes(DataTables.GetDouble(0));
-        var checkedCalendars = CalendarList.Where(item => item.IsChecked).ToArray();
+        var checkedCalendars = CalendarList?.Where(item => item.IsChecked).ToArray() ?? [];
         if (!checkedCalendars.Any())
         {
             Error = new ArgumentException(StringTable.GetString(6910));
