@@ -33,7 +33,7 @@ public static class OutlookCalendarImporter
                 catch (FileNotFoundException ex) when (ex.Message.Contains("was not found (Exception from HRESULT: 0x800401E3 (MK_E_UNAVAILABLE))"))
                 {
                     ApplicationLog.WriteError(ex);
-                    activeObject = MarshalEx.GetActiveObject("Outlook.Application");
+                    activeObject = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
                 }
             }
             catch (COMException ex2)
@@ -154,6 +154,7 @@ public static class OutlookCalendarImporter
                     Marshal.ReleaseComObject(item);
                     item = InvokeBasic(restrictedItems, ResourceStrings.LookupString(31211), BindingFlags.InvokeMethod);
                 }
+                Marshal.ReleaseComObject(restrictedItems);
                 Marshal.ReleaseComObject(items);
                 Marshal.ReleaseComObject(folder);
             }
