@@ -66,9 +66,12 @@ public class CustomTitleTests
         WithConfigFolder(folder =>
         {
             host.Host.Settings.Set(SettingKeys.UseCustomTitle, "true");
-            WriteJumpList(folder, 1, ("/old/report.docx", DateTime.Now.AddDays(-2)), ("/new/report.docx", DateTime.Now.AddHours(-1)),
+            WriteJumpList(folder, 1, "1b4dd67f29cb1962", ("/old/report.docx", DateTime.Now.AddDays(-2)), ("/new/report.docx", DateTime.Now.AddHours(-1)),
                 ("/new/report.old.docx", DateTime.Now));
             Assert.Equal("/new/report.docx", host.Document("winword", "report - Word", 2).DocumentName);
+            // A name missing from the jump list that named the process's last document is looked for in all the others.
+            WriteJumpList(folder, 4, "9b9cdc69c1c24e2b", ("/docs/plan.docx", DateTime.Now));
+            Assert.Equal("/docs/plan.docx", host.Document("winword", "plan - Word", 3).DocumentName);
         });
     }
 
@@ -93,13 +96,42 @@ public class CustomTitleTests
         WithConfigFolder(folder =>
         {
             if (jumpListFolder)
-                WriteJumpList(folder, 4, ("/docs/other.txt", DateTime.Now.AddHours(-1)));
+                WriteJumpList(folder, 4, "1b4dd67f29cb1962", ("/docs/other.txt", DateTime.Now.AddHours(-1)));
             for (var i = 0; i < misses; i++)
                 Assert.Equal("plan", host.Document("notepad", "plan - Notepad").DocumentName);
 
-            WriteJumpList(folder, 4, ("/docs/other.txt", DateTime.Now.AddHours(-1)), ("/docs/plan.txt", DateTime.Now));
+            WriteJumpList(folder, 4, "1b4dd67f29cb1962", ("/docs/other.txt", DateTime.Now.AddHours(-1)), ("/docs/plan.txt", DateTime.Now));
             Assert.Equal(name, host.Document("notepad", "plan - Notepad").DocumentName);
         });
+    }
+
+    [Fact]
+    public void A_rules_file_change_reaches_the_handler_outside_the_watcher_s_lock_so_the_watcher_stops_meanwhile()
+    {
+        var folder = Directory.CreateTempSubdirectory("rules-").FullName;
+        try
+        {
+            var path = Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "rules")).FullName, "rules.txt");
+            File.WriteAllText(path, "");
+            var watcher = new CustomTitleFileWatcher(path);
+            var retrieverLock = new object();
+            using var handling = new ManualResetEventSlim();
+            // As in the retriever: the handler waits for the lock that Dispose holds while it stops the watcher.
+            watcher.Changed += (_, _) => { handling.Set(); lock (retrieverLock) { } };
+            watcher.Start();
+            lock (retrieverLock)
+            {
+                File.AppendAllText(path, "x");
+                Assert.True(handling.Wait(TimeSpan.FromSeconds(10)));
+                var stopping = new Thread(watcher.Stop);
+                stopping.Start();
+                Assert.True(stopping.Join(TimeSpan.FromSeconds(5)));
+            }
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
     }
 
     /// <summary>Points ApplicationData (XDG_CONFIG_HOME on Linux) at a new temporary folder.</summary>
@@ -120,7 +152,7 @@ public class CustomTitleTests
     }
 
     /// <summary>A jump list file whose DestList lists the paths; the file was last written at the newest entry's time.</summary>
-    private static void WriteJumpList(string folder, int version, params (string Path, DateTime Time)[] entries)
+    private static void WriteJumpList(string folder, int version, string appId, params (string Path, DateTime Time)[] entries)
     {
         var destList = new MemoryStream();
         var writer = new BinaryWriter(destList);
@@ -137,7 +169,7 @@ public class CustomTitleTests
             writer.Write(new byte[version == 1 ? 0 : 4]);
         }
         Directory.CreateDirectory(folder);
-        var file = Path.Combine(folder, "1b4dd67f29cb1962.automaticDestinations-ms");
+        var file = Path.Combine(folder, appId + ".automaticDestinations-ms");
         using (var root = RootStorage.Create(file))
         using (var stream = root.CreateStream("DestList"))
             stream.Write(destList.ToArray());

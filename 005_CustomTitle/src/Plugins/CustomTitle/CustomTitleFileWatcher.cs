@@ -81,9 +81,9 @@ namespace Plugins.CustomTitle
 			{
 				if (watcher == null)
 					return;
-				if (string.Compare(e.FullPath, path, StringComparison.InvariantCultureIgnoreCase) == 0)
-					OnChanged();
 			}
+			if (string.Compare(e.FullPath, path, StringComparison.InvariantCultureIgnoreCase) == 0)
+				OnChanged();
 		}
 
 		private void parentWatcher_Renamed(object sender, RenamedEventArgs e)
