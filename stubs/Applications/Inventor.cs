@@ -11,7 +11,7 @@ namespace StandIn.Applications
     {
         private const int RpcEServerCallRetryLater = unchecked((int)0x8001010A);
 
-        public InventorDocument Document
+        public InventorDocument ActiveDocument
         {
             get
             {
