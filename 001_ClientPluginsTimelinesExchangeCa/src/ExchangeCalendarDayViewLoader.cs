@@ -19,21 +19,21 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly Office365Credentials _credentials;
         private readonly Office365CalendarService _office365CalenderService;
-        private readonly IPE _iIpe;
+        private readonly IPE _passwordEncryptor;
         private readonly GlobalAppSettings _globalAppSettings;
 
         public ExchangeCalendarDayViewLoader(
             ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
             Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            IPE passwordEncryptor,
             GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _office365CalenderService = office365CalenderService;
             _globalAppSettings = globalAppSettings;
             _credentials = credentials;
-            _iIpe = iIpe;
+            _passwordEncryptor = passwordEncryptor;
         }
 
         public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps,

@@ -42,7 +42,7 @@ public static class ExchangeCalendarImporter
       return CreateActivities(getNewActivity, getNewGroup, calendarItems,
         from, to, dayStartShift, office365TimeZone);
     }
-    throw new Exception($"Cant create user account");
+    throw new Exception("Cant create user account");
   }
 
   private static Activity[] CreateActivities(
@@ -60,10 +60,9 @@ public static class ExchangeCalendarImporter
     group.DisplayName = "Exchange365";
 
     group.DisplayKey = group.DisplayName;
-    var calendarItemsArray = calendarItems;
-    for (var i = 0; i < calendarItemsArray.Length; i++)
+    for (var i = 0; i < calendarItems.Length; i++)
     {
-      var calendarItem = calendarItemsArray[i];
+      var calendarItem = calendarItems[i];
       if (calendarItem.IsAllDay)
         if (from.GetShiftedTime(dayStartShift) != calendarItem.Start.DateTime)
           continue;
@@ -122,10 +121,9 @@ public static class ExchangeCalendarImporter
     group.DisplayName = "Exchange365.ws";
     group.DisplayKey = group.DisplayName;
 
-    var calendarItemsArray = calendarItems;
-    for (var i = 0; i < calendarItemsArray.Length; i++)
+    for (var i = 0; i < calendarItems.Length; i++)
     {
-      var calendarItem = calendarItemsArray[i];
+      var calendarItem = calendarItems[i];
       if (calendarItem.IsAllDayEvent)
         if (from.GetShiftedTime(dayStartShift) != calendarItem.Start.ToLocalTime())
           continue;

@@ -47,7 +47,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                 IPublicClientApplication publicClientApplication = PublicClientApplicationBuilder
                     .Create(AuthenticationConstants.ClientId)
-                    .WithRedirectUri("http://localhost")
+                    .WithRedirectUri(AuthenticationConstants.RedirectUri)
                     .Build();
                 
                 publicClientApplication.UserTokenCache.SetBeforeAccess(BeforeTokenCacheAccess);

@@ -21,7 +21,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private readonly Office365Credentials m_credentials;
         private readonly TimelinesMessageClient m_TimelinesMessageClient;
         private readonly DataAccessApi m_dataAccessApi;
-        private readonly IPE m_iIpe;
+        private readonly IPE m_passwordEncryptor;
         private readonly GlobalAppSettings m_globalAppSettings;
 
         public Office365CalendarService(
@@ -29,14 +29,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             Office365Authentication authentication, 
             TimelinesMessageClient timelinesMessageClient,
             DataAccessApi dataAccessApi,
-            IPE iIpe,
+            IPE passwordEncryptor,
             GlobalAppSettings globalAppSettings)
         {
             m_credentials = globCredentials;
             m_authentication = authentication;
             m_TimelinesMessageClient = timelinesMessageClient;
             m_dataAccessApi = dataAccessApi;
-            m_iIpe = iIpe;
+            m_passwordEncryptor = passwordEncryptor;
             m_globalAppSettings = globalAppSettings;
         }
 
@@ -50,7 +50,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             var dayStartShift = m_globalAppSettings.GetSnapshot().GetDayStartShift();
 
             return ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline, getNewGroup, getNewActivity,
-                startDate.AsStartDateTime(dayStartShift), endDate.AsEndDateTime(dayStartShift), this, m_iIpe.Decrypt, dayStartShift);
+                startDate.AsStartDateTime(dayStartShift), endDate.AsEndDateTime(dayStartShift), this, m_passwordEncryptor.Decrypt, dayStartShift);
         }
 
         public async Task<CalendarItem[]> GetCalendarItems(
@@ -94,8 +94,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             timeline.SerializedTokenCache = m_credentials.SerializedTokenCache.Select(a => (int)a).ToArray();
             timeline.SerializedTokenCacheFormat = m_credentials.SerializedTokenCacheFormat;
 
-            var newTimelineTask = m_TimelinesMessageClient.SaveTimeline(timeline, CancellationToken.None);
-            var newTimeline = newTimelineTask.Result;
+            var newTimeline = m_TimelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result;
 
             timeline.Timestamp = newTimeline.Timestamp;
         }

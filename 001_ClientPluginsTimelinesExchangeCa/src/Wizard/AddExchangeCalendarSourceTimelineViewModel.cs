@@ -24,7 +24,7 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
     private readonly Office365Authentication _authentication;
     private readonly Office365Credentials _credentials;
     private readonly Office365CalendarService _office365CalenderService;
-    private readonly IPE _globalDataProvider;
+    private readonly IPE _passwordEncryptor;
     private readonly GlobalAppSettings _globalAppSettings;
     private bool _isGlobalConnection;
     private string _updateInterval;
@@ -112,14 +112,14 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
     public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory, 
         ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials,
         Office365Authentication authentication, 
-        Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+        Office365CalendarService office365CalenderService, IPE passwordEncryptor, GlobalAppSettings globalAppSettings)
     {
         _timelineFactory = timelineFactory;
         _timelineEntityFactory = timelineEntityFactory;
         _credentials = credentials;
         _authentication = authentication;
         _office365CalenderService = office365CalenderService;
-        _globalDataProvider = iIpe;
+        _passwordEncryptor = passwordEncryptor;
         _globalAppSettings = globalAppSettings;
         Name = Translation.Current["AddExchangeCalendarSource.AddExchangeCalendar"];
         Title = Translation.Current["AddExchangeCalendarSource.AddExchangeCalendar"];
@@ -199,7 +199,7 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
     private bool CanMoveToNextPageInternal()
     {
         if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out var _))
-            UpdateInterval = "600";
+            UpdateInterval = ExchangeCalendarManagerConstants.DefaultUpdateIntervalInSeconds.ToString();
 
         if (IsAccountConfigurationValid())
             return true;
