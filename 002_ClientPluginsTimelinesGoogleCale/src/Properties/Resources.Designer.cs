@@ -15,8 +15,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Properties
 		{
 			get
 			{
-				bool flag = object.ReferenceEquals(Resources.resourceMan, null);
-				if (flag)
+				if (object.ReferenceEquals(Resources.resourceMan, null))
 				{
 					Resources.resourceMan = new global::System.Resources.ResourceManager("ClientPlugins.Timelines.GoogleCalendar.Properties.Resources", typeof(Resources).Assembly);
 				}

@@ -276,7 +276,7 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
 
         if (State.EditedTimeline == null)
         {
-            State.AddTimeline.Invoke(timeline);
+            State.AddTimeline(timeline);
         }
         else
         {

@@ -19,8 +19,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			}
 			set
 			{
-				bool flag = this._IsChecked == value;
-				if (!flag)
+				if (this._IsChecked != value)
 				{
 					this._IsChecked = value;
 					this.OnPropertyChanged("IsChecked");
@@ -36,8 +35,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			}
 			set
 			{
-				bool flag = this._Id == value;
-				if (!flag)
+				if (this._Id != value)
 				{
 					this._Id = value;
 					this.OnPropertyChanged("Id");
@@ -53,8 +51,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			}
 			set
 			{
-				bool flag = this._Summary == value;
-				if (!flag)
+				if (this._Summary != value)
 				{
 					this._Summary = value;
 					this.OnPropertyChanged("Summary");
@@ -70,8 +67,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			}
 			set
 			{
-				bool flag = this._BackgroundColor == value;
-				if (!flag)
+				if (this._BackgroundColor != value)
 				{
 					this._BackgroundColor = value;
 					this.OnPropertyChanged("BackgroundColor");
@@ -87,8 +83,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			}
 			set
 			{
-				bool flag = this._Description == value;
-				if (!flag)
+				if (this._Description != value)
 				{
 					this._Description = value;
 					this.OnPropertyChanged("Description");

@@ -52,14 +52,14 @@ public class GoogleCalendarImporter(GoogleCalendarService googleCalendarService,
 
                                                                          if (e.IsAllDay)
                                                                          {
-                                                                             activity.StartTime = (DateTimeOffset)from;
-                                                                             activity.EndTime = (DateTimeOffset)to;
+                                                                             activity.StartTime = from;
+                                                                             activity.EndTime = to;
                                                                              activity.IsActive = true;
                                                                          }
                                                                          else
                                                                          {
-                                                                             activity.StartTime = (DateTimeOffset)(from > e.StartTime.DateTime ? from : e.StartTime.DateTime);
-                                                                             activity.EndTime = (DateTimeOffset)(to < e.EndTime.DateTime ? to : e.EndTime.DateTime);
+                                                                             activity.StartTime = from > e.StartTime.DateTime ? from : e.StartTime.DateTime;
+                                                                             activity.EndTime = to < e.EndTime.DateTime ? to : e.EndTime.DateTime;
                                                                          }
 
                                                                          return activity;
