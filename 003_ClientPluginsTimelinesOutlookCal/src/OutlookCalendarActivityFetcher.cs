@@ -37,8 +37,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     outlookTimeline.UseCategories,
                     () => _timelineEntityFactory.Create<Group>(outlookTimeline),
                     () => _timelineEntityFactory.Create<Activity>(outlookTimeline),
-                    WindowsDayStartShiftHelper.AsStartDateTime(date, dayStartShift),
-                    WindowsDayStartShiftHelper.AsEndDateTime(date, dayStartShift),
+                    date.AsStartDateTime(dayStartShift),
+                    date.AsEndDateTime(dayStartShift),
                     dayStartShift);
                 foreach (var activity in activities.OrderByDescending(a => a.EndTime))
                 {

@@ -21,7 +21,6 @@ public static class OutlookCalendarImporter
     public static Activity[] GetEvents(List<OutlookCalendar> outlookCalendars, bool useCategories, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, TimeSpan dayStartShift)
     {
         object activeObject = null;
-        Activity[] result;
         try
         {
             try
@@ -36,9 +35,9 @@ public static class OutlookCalendarImporter
                     activeObject = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
                 }
             }
-            catch (COMException ex2)
+            catch (COMException ex)
             {
-                ApplicationLog.WriteError(ex2);
+                ApplicationLog.WriteError(ex);
                 activeObject = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
             }
             object session = InvokeBasic(activeObject, "Session", BindingFlags.GetProperty);
@@ -86,7 +85,7 @@ public static class OutlookCalendarImporter
                     DateTime endTime = (DateTime)InvokeBasic(item, ResourceStrings.LookupString(31010), BindingFlags.GetProperty);
                     bool allDayEvent = (bool)InvokeBasic(item, "AllDayEvent", BindingFlags.GetProperty);
                     bool isInRange = allDayEvent
-                        ? DateTimeHelper.FromUnshiftedDateTime(startTime) <= DayStartShiftAppSettingsExtensions.AsStartDate(from, dayStartShift)
+                        ? startTime.FromUnshiftedDateTime() <= from.AsStartDate(dayStartShift)
                         : startTime <= to && endTime >= from && startTime < endTime;
                     if (isInRange)
                     {
@@ -136,8 +135,8 @@ public static class OutlookCalendarImporter
                             description = "";
                         }
                         activity.TooltipDescription = description;
-                        activity.DetailsDescription = ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(activity.DisplayName, description);
-                        activity.TooltipDescription = ActivityReportActivityDisplayExtensions.GetPluginTooltipDescription(activity.DisplayName, description);
+                        activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(description);
+                        activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(description);
                         if (allDayEvent)
                         {
                             activity.StartTime = from;
@@ -160,7 +159,7 @@ public static class OutlookCalendarImporter
             }
             Marshal.ReleaseComObject(mapiNamespace);
             Marshal.ReleaseComObject(session);
-            result = list.ToArray();
+            return list.ToArray();
         }
         finally
         {
@@ -169,13 +168,11 @@ public static class OutlookCalendarImporter
                 Marshal.ReleaseComObject(activeObject);
             }
         }
-        return result;
     }
 
     public static List<OutlookCalendarFolder> GetAllCalendarFolders()
     {
         object activeObject = null;
-        List<OutlookCalendarFolder> result;
         try
         {
             activeObject = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
@@ -186,8 +183,7 @@ public static class OutlookCalendarImporter
             AddFolders(list, "", folders, 0);
             Marshal.ReleaseComObject(session);
             Marshal.ReleaseComObject(folders);
-            result = list;
-
+            return list;
         }
         finally
         {
@@ -196,7 +192,6 @@ public static class OutlookCalendarImporter
                 Marshal.ReleaseComObject(activeObject);
             }
         }
-        return result;
     }
 
     private static void AddFolders(List<OutlookCalendarFolder> result, string parentPath, object olFolder, int level)
