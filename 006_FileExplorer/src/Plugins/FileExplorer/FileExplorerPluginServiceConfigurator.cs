@@ -7,7 +7,7 @@ namespace Plugins.FileExplorer
 	{
 		public void ConfigureServices(IServiceCollection services)
 		{
-			ServiceCollectionServiceExtensions.AddSingleton<IDocumentRetreiver, FileExplorerRetriever>(services);
+			services.AddSingleton<IDocumentRetreiver, FileExplorerRetriever>();
 		}
 	}
 }
